@@ -250,7 +250,6 @@ namespace Verse
             piece.stackCount = count;
             return piece;
         }
-
     }
 
     public class ThingWithComps : Thing
