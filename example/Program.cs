@@ -24,7 +24,7 @@ namespace TelleVex.Example
         {
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "About", "About.xml")))
-                root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
+                root = Path.GetDirectoryName(root);
             string name = LoadedModManager.LoadMod(root);
             ThingDef hatDef = DefDatabase<ThingDef>.GetNamed("TelleVex");
             HediffDef levelDef = DefDatabase<HediffDef>.GetNamed("BeerHatLevel");

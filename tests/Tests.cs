@@ -26,7 +26,7 @@ namespace TelleVex.Tests
             _ = typeof(Comp_BeerHatDrip).Assembly;
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "About", "About.xml")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
+                root = Path.GetDirectoryName(root);
             LoadedModManager.LoadMod(root);
         }
 
