@@ -217,10 +217,10 @@ namespace TelleVex
                 // Consume the beer.
                 Thing beerToConsume = pawn.inventory?.innerContainer
                     .FirstOrDefault(t => t.def.defName == "Beer");
-                // Removes the first inventory thing of def Beer; if none is found, the hat is
-                // still refilled.
+                // Takes job.count items from the first inventory thing of def Beer; if none is
+                // found, the hat is still refilled.
                 if (beerToConsume != null)
-                    pawn.inventory.innerContainer.Remove(beerToConsume);
+                    pawn.inventory.innerContainer.Take(beerToConsume, job.count);
 
                 // Non-historical, so it is shown but not kept in the message history.
                 Messages.Message(

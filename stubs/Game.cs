@@ -36,13 +36,13 @@ namespace Verse
     {
         public Type thingClass = typeof(ThingWithComps);
         public TickerType tickerType;
-        public Dictionary<string, float> statBases = new Dictionary<string, float>();
-        public List<CompProperties> comps = new List<CompProperties>();
+        public Dictionary<string, float> statBases = new();
+        public List<CompProperties> comps = new();
     }
 
     public static class DefDatabase<T> where T : Def
     {
-        public static List<T> AllDefsListForReading { get; } = new List<T>();
+        public static List<T> AllDefsListForReading { get; } = new();
 
         public static void Add(T def) => AllDefsListForReading.Add(def);
 
@@ -254,7 +254,7 @@ namespace Verse
 
     public class ThingWithComps : Thing
     {
-        public List<ThingComp> comps = new List<ThingComp>();
+        public List<ThingComp> comps = new();
 
         public T GetComp<T>() where T : ThingComp => comps.OfType<T>().FirstOrDefault();
 
@@ -278,6 +278,24 @@ namespace Verse
             Scribe_Values.Look(ref HitPoints, "health", HitPoints);
             foreach (ThingComp comp in comps)
                 comp.PostExposeData();
+        }
+    }
+
+    public class ThingOwner : List<Thing>
+    {
+        public void TryAdd(Thing thing)
+        {
+            if (Find(t => t.def == thing.def) is Thing held)
+                held.stackCount += thing.stackCount;
+            else
+                Add(thing);
+        }
+
+        public Thing Take(Thing thing, int count)
+        {
+            if (count >= thing.stackCount)
+                Remove(thing);
+            return thing.SplitOff(count);
         }
     }
 
@@ -333,9 +351,9 @@ namespace Verse
 
     public class Map
     {
-        public readonly List<Thing> spawnedThings = new List<Thing>();
+        public readonly List<Thing> spawnedThings = new();
         public readonly MapPawns mapPawns;
-        public readonly ReservationManager reservationManager = new ReservationManager();
+        public readonly ReservationManager reservationManager = new();
         public int ticksGame;
 
         public Map()
@@ -404,11 +422,11 @@ namespace Verse
     public class Pawn : ThingWithComps
     {
         public bool Dead;
-        public Pawn_HealthTracker health = new Pawn_HealthTracker();
+        public Pawn_HealthTracker health = new();
         public Pawn_ApparelTracker apparel;
-        public Pawn_InventoryTracker inventory = new Pawn_InventoryTracker();
-        public Pawn_SkillTracker skills = new Pawn_SkillTracker();
-        public Pawn_PathFollower pather = new Pawn_PathFollower();
+        public Pawn_InventoryTracker inventory = new();
+        public Pawn_SkillTracker skills = new();
+        public Pawn_PathFollower pather = new();
         public Pawn_JobTracker jobs;
 
         public Pawn(string name)
@@ -423,7 +441,7 @@ namespace Verse
 
     public class Pawn_HealthTracker
     {
-        public HediffSet hediffSet = new HediffSet();
+        public HediffSet hediffSet = new();
 
         public void AddHediff(Hediff hediff) => hediffSet.hediffs.Add(hediff);
 
@@ -432,7 +450,7 @@ namespace Verse
 
     public class HediffSet
     {
-        public List<Hediff> hediffs = new List<Hediff>();
+        public List<Hediff> hediffs = new();
 
         public Hediff GetFirstHediffOfDef(HediffDef def) => hediffs.FirstOrDefault(h => h.def == def);
     }
@@ -606,7 +624,7 @@ namespace Verse.AI
     {
         public Pawn pawn;
         public Job job;
-        private readonly List<Func<bool>> endConditions = new List<Func<bool>>();
+        private readonly List<Func<bool>> endConditions = new();
         private List<Toil> toils;
         private int curToilIndex = -1;
         private int ticksLeftThisToil;
@@ -665,7 +683,7 @@ namespace Verse.AI
         public Action tickAction;
         public ToilCompleteMode defaultCompleteMode;
         public int defaultDuration;
-        internal readonly List<Func<bool>> endConditions = new List<Func<bool>>();
+        internal readonly List<Func<bool>> endConditions = new();
 
         public void AddEndCondition(Func<bool> ended) => endConditions.Add(ended);
     }
@@ -695,7 +713,7 @@ namespace Verse.AI
             toil.initAction = () =>
             {
                 Thing stack = toil.actor.jobs.curJob.GetTarget(ind).Thing;
-                toil.actor.inventory.innerContainer.Add(stack.SplitOff(Math.Min(count, stack.stackCount)));
+                toil.actor.inventory.innerContainer.TryAdd(stack.SplitOff(count));
             };
             return toil;
         }
@@ -728,8 +746,7 @@ namespace Verse.AI
 
     public class ReservationManager
     {
-        private readonly List<(Pawn claimant, Job job, Thing target, int count)> reservations =
-            new List<(Pawn claimant, Job job, Thing target, int count)>();
+        private readonly List<(Pawn claimant, Job job, Thing target, int count)> reservations = new();
 
         public bool CanReserve(Pawn claimant, Thing target, int maxPawns, int stackCount)
         {
@@ -787,7 +804,7 @@ namespace RimWorld
     public class Pawn_ApparelTracker
     {
         private readonly Pawn pawn;
-        public List<Apparel> WornApparel = new List<Apparel>();
+        public List<Apparel> WornApparel = new();
 
         public Pawn_ApparelTracker(Pawn pawn)
         {
@@ -818,7 +835,7 @@ namespace RimWorld
 
     public class Pawn_InventoryTracker
     {
-        public List<Thing> innerContainer = new List<Thing>();
+        public ThingOwner innerContainer = new();
     }
 
     public class SkillDef : Def
@@ -827,7 +844,7 @@ namespace RimWorld
 
     public class Pawn_SkillTracker
     {
-        public Dictionary<SkillDef, float> xpLearned = new Dictionary<SkillDef, float>();
+        public Dictionary<SkillDef, float> xpLearned = new();
 
         public void Learn(SkillDef sDef, float xp)
         {

@@ -201,11 +201,12 @@ namespace TelleVex.Tests
             TextWriter output = Console.Out;
             var console = new StringWriter();
             Console.SetOut(console);
+            bob.inventory.innerContainer.TryAdd(ThingMaker.MakeThing(beer.def));
             Host.Tick(map, 200);
             Console.SetOut(output);
             Assert.Equal(1f, drip.beerLevel);
             Assert.Equal(1, beer.stackCount);
-            Assert.Empty(bob.inventory.innerContainer);
+            Assert.Equal(1, Assert.Single(bob.inventory.innerContainer).stackCount);
             Assert.Equal(6f, bob.skills.xpLearned[SkillDefOf.Crafting], 3);
             Assert.Contains("Bob refilled Alice's beer hat.", console.ToString());
         }
