@@ -23,8 +23,8 @@ namespace TelleVex
                 // A missing or unlabeled stage gives an empty string, so the label is just the
                 // percent: severity 0.73 shows 73%.
                 string stage = this.CurStage?.label ?? "";
-                string pct = Mathf.RoundToInt(this.Severity * 100f).ToString() + "%";
-                return GenText.NullOrEmpty(stage)
+                string pct = Mathf.RoundToInt(this.Severity * 100f) + "%";
+                return stage.NullOrEmpty()
                     ? pct
                     : stage + " " + pct;
             }
