@@ -19,9 +19,8 @@ namespace TelleVex
             base.Notify_Unequipped(pawn);
 
             // Remove the on-body level indicator along with the hat.
-            var drip = GetComp<Comp_BeerHatDrip>();
             // Null-conditional in case the def lacks the drip comp.
-            drip?.RemoveLevelHediffPublic(pawn);
+            GetComp<Comp_BeerHatDrip>()?.RemoveLevelHediffPublic(pawn);
         }
     }
 }

@@ -64,8 +64,7 @@ namespace TelleVex
             if (wearer.Map != pawn.Map)
                 return false;
 
-            Apparel emptyHat = FindEmptyHat(wearer);
-            if (emptyHat == null)
+            if (FindEmptyHat(wearer) == null)
                 return false;
 
             // Deadly tolerance lets the path cross any danger level.
@@ -74,8 +73,7 @@ namespace TelleVex
 
             // JobOnThing repeats this search, so the job takes whichever stack is closest at that
             // moment.
-            Thing beer = FindBeer(pawn, BeerRequired);
-            return beer != null;
+            return FindBeer(pawn, BeerRequired) != null;
         }
 
         public override Job JobOnThing(Pawn pawn, Thing t, bool forced = false)
@@ -83,8 +81,7 @@ namespace TelleVex
             if (!(t is Pawn wearer))
                 return null;
 
-            Apparel emptyHat = FindEmptyHat(wearer);
-            if (emptyHat == null)
+            if (FindEmptyHat(wearer) == null)
                 return null;
 
             Thing beer = FindBeer(pawn, BeerRequired);
