@@ -7,11 +7,9 @@
  * it saves the level, pending damage and that wearer. Nothing here refills the reservoir; it
  * starts full and outside code resets beerLevel.
  */
-using System.Linq;
 using RimWorld;
 using UnityEngine;
 using Verse;
-using Verse.AI;
 
 namespace TelleVex
 {

@@ -3,7 +3,6 @@
  * label with the severity as a percent, and the tooltip shows one flavour line chosen by stage
  * index.
  */
-using RimWorld;
 using UnityEngine;
 using Verse;
 
